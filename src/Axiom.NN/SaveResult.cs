@@ -1,0 +1,28 @@
+namespace Axiom.NN;
+
+using System.Diagnostics.CodeAnalysis;
+using Axiom.Memory;
+
+/// <summary>
+/// Outcome of <see cref="Serialize.Save(Module, string)"/>: <see cref="Path"/> is always the
+/// caller's input path — for a monolithic bundle the file it produced, for a sharded save a
+/// pointer to the <c>.axm.idx</c> sidecar sitting next to the numbered shard files.
+/// </summary>
+public sealed record SaveResult
+{
+    /// <summary>The caller-supplied checkpoint path.</summary>
+    public required string Path { get; init; }
+
+    /// <summary>
+    /// The complete parameter+buffer byte partition, in shard order: one file for a
+    /// monolithic save, the partition's numbered shards for a sharded save. Every listed
+    /// shard exists on disk.
+    /// </summary>
+    public required IReadOnlyList<string> Shards { get; init; }
+
+    /// <summary>Whether the bundle was written across more than one shard.</summary>
+    public required bool IsSharded { get; init; }
+
+    /// <summary>Number of parameter/buffer shards written.</summary>
+    public int ShardCount => Shards.Count;
+}
