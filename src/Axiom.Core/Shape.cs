@@ -24,6 +24,9 @@ public sealed class Shape : IReadOnlyList<long>, IEquatable<Shape>
     /// <inheritdoc />
     public long this[int index] => dims[index];
 
+    /// <summary>Returns the dimensions as a read-only span.</summary>
+    public ReadOnlySpan<long> AsSpan() => dims;
+
     /// <summary>Returns a copy of the dimensions.</summary>
     public long[] ToArray() => (long[])dims.Clone();
 

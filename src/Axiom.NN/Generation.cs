@@ -28,7 +28,7 @@ public interface ISpeculativeStrategy
     /// <param name="draftLogits">The draft model logits.</param>
     /// <param name="targetLogits">The target model logits.</param>
     /// <param name="proposed">The proposed tokens.</param>
-    (Tensor, Tensor) Adjudicate(Tensor draftLogits, Tensor targetLogits, Tensor proposed);
+    (Tensor Accepted, Tensor Replacement) Adjudicate(Tensor draftLogits, Tensor targetLogits, Tensor proposed);
 
     /// <summary>Selects the extra token taken from the target model logits.</summary>
     /// <param name="targetLogits">The target model logits.</param>

@@ -15,7 +15,7 @@ public interface IPositionalScheme
     /// <param name="key">The key tensor.</param>
     /// <param name="queryOffset">The position of the first query.</param>
     /// <param name="keyOffset">The position of the first key.</param>
-    (Tensor, Tensor) RotateQueryKey(Tensor query, Tensor key, int queryOffset, int keyOffset);
+    (Tensor Query, Tensor Key) RotateQueryKey(Tensor query, Tensor key, int queryOffset, int keyOffset);
 
     /// <summary>Creates an additive bias for attention scores.</summary>
     /// <param name="queryLength">The number of queries.</param>
@@ -23,5 +23,5 @@ public interface IPositionalScheme
     /// <param name="queryOffset">The position of the first query.</param>
     /// <param name="dtype">The tensor element type.</param>
     /// <param name="device">The device the bias is created on.</param>
-    Tensor ScoreBias(int queryLength, int keyLength, int queryOffset, Dtype dtype, Device? device);
+    Tensor ScoreBias(long queryLength, long keyLength, int queryOffset, Dtype dtype, Device? device);
 }

@@ -88,7 +88,7 @@ public sealed class RotaryPositionalScheme : Module, IPositionalScheme
     }
 
     /// <summary>Rotary attention carries its positions in the angles; it adds no score bias.</summary>
-    public Tensor? ScoreBias(int queryLength, int keyLength, int queryOffset, Dtype dtype, Device? device) => null;
+    public Tensor? ScoreBias(long queryLength, long keyLength, int queryOffset, Dtype dtype, Device? device) => null;
 
     /// <summary>The scheme leaves a rank-three <c>[N, T, EmbedDim]</c> shape unchanged.</summary>
     public override Shape OutputShape(Shape inputShape)

@@ -52,7 +52,7 @@ public sealed class TransformerEncoderLayer : Module
         int? numKvHeads = null)
     {
         this.embedDim = embedDim;
-        selfAttention = RegisterModule("selfAttention", new MultiHeadAttention(embedDim, numHeads, dtype, causal: true, device, positional, numKvHeads));
+        selfAttention = RegisterModule("selfAttention", new MultiHeadAttention(embedDim, numHeads, dtype, bias: true, device, positional, numKvHeads));
         attentionNorm = RegisterModule("attentionNorm", new LayerNorm([embedDim], dtype: dtype, device: device));
         feedForward = RegisterModule("feedForward", new FeedForward(embedDim, feedForwardDim, dropout, dtype, device));
         feedForwardNorm = RegisterModule("feedForwardNorm", new LayerNorm([embedDim], dtype: dtype, device: device));

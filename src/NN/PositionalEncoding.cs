@@ -112,7 +112,7 @@ namespace Axiom.NN
             => (query, key);
 
         /// <inheritdoc/>
-        public Tensor? ScoreBias(int queryLength, int keyLength, int queryOffset, Dtype dtype, Device? device) => null;
+        public Tensor? ScoreBias(long queryLength, long keyLength, int queryOffset, Dtype dtype, Device? device) => null;
 
         /// <inheritdoc/>
         public override Shape OutputShape(Shape inputShape)

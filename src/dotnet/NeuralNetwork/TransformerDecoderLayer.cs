@@ -149,8 +149,7 @@ public sealed class TransformerDecoderLayer : Module
             withSelfAttention.Add(dropout.Forward(crossAttended)));
 
         Tensor output = feedForward.Forward(withCrossAttention);
-        DecoderLayerCache updated = cache;
-        updated.SelfAttention = selfAttention;
+        DecoderLayerCache updated = cache with { SelfAttention = selfAttention };
         return (
             feedForwardNorm.Forward(
                 withCrossAttention.Add(dropout.Forward(output))),

@@ -25,7 +25,7 @@ public sealed class CausalDecoderLayer : Module
     {
         this.embedDim = embedDim;
         selfAttention = RegisterModule(nameof(selfAttention),
-            new MultiHeadAttention(embedDim, numHeads, dtype, causal: true, device, positional, numKvHeads));
+            new MultiHeadAttention(embedDim, numHeads, dtype, bias: true, device, positional, numKvHeads));
         selfAttentionNorm = RegisterModule(nameof(selfAttentionNorm), new LayerNorm([embedDim], dtype: dtype, device: device));
         feedForward = RegisterModule(nameof(feedForward), new FeedForward(embedDim, feedForwardDim, dropout, dtype, device, activation));
         feedForwardNorm = RegisterModule(nameof(feedForwardNorm), new LayerNorm([embedDim], dtype: dtype, device: device));
