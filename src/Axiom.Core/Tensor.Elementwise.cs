@@ -76,9 +76,6 @@ public sealed partial class Tensor
     /// <summary>The natural logarithm of one plus each element.</summary>
     public Tensor Log1p() => Map(static x => Math.Log(1d + x), static (x, _) => 1d / (1d + x));
 
-    /// <summary>The square root.</summary>
-    public Tensor Sqrt() => Map(Math.Sqrt, static (_, y) => 0.5d / y);
-
     /// <summary>The reciprocal square root.</summary>
     public Tensor Rsqrt() => Map(static x => 1d / Math.Sqrt(x), static (_, y) => -0.5d * y * y * y);
 
@@ -366,18 +363,9 @@ public sealed partial class Tensor
         Func<double, double, double, double> gradLeft,
         Func<double, double, double, double> gradRight)
     {
-        ArgumentNullException.ThrowIfNull(other);
-        long[] outDims = BroadcastShape(dims, other.dims);
-        int[]? ia = Offsets(outDims, dims);
-        int[]? ib = Offsets(outDims, other.dims);
+        double[] y = Zip(other, f, out long[] outDims, out int[]? ia, out int[]? ib);
         double[] a = Data;
         double[] b = other.Data;
-        var y = new double[ElementCount(outDims)];
-        for (int i = 0; i < y.Length; i++)
-        {
-            y[i] = f(a[ia?[i] ?? i], b[ib?[i] ?? i]);
-        }
-
         long[] leftDims = dims;
         long[] rightDims = other.dims;
         return new Tensor(y, outDims, Dtype.Promote(Dtype, other.Dtype)).Record(
@@ -404,20 +392,24 @@ public sealed partial class Tensor
             other);
     }
 
-    private Tensor Compare(Tensor other, Func<double, double, bool> predicate)
+    private Tensor Compare(Tensor other, Func<double, double, bool> predicate) =>
+        new(Zip(other, (x, y) => predicate(x, y) ? 1d : 0d, out long[] outDims, out _, out _), outDims, Dtype.Bool);
+
+    /// <summary>Applies <paramref name="f"/> to the broadcast pairs of elements.</summary>
+    private double[] Zip(Tensor other, Func<double, double, double> f, out long[] outDims, out int[]? ia, out int[]? ib)
     {
         ArgumentNullException.ThrowIfNull(other);
-        long[] outDims = BroadcastShape(dims, other.dims);
-        int[]? ia = Offsets(outDims, dims);
-        int[]? ib = Offsets(outDims, other.dims);
+        outDims = BroadcastShape(dims, other.dims);
+        ia = Offsets(outDims, dims);
+        ib = Offsets(outDims, other.dims);
         double[] a = Data;
         double[] b = other.Data;
         var y = new double[ElementCount(outDims)];
         for (int i = 0; i < y.Length; i++)
         {
-            y[i] = predicate(a[ia?[i] ?? i], b[ib?[i] ?? i]) ? 1d : 0d;
+            y[i] = f(a[ia?[i] ?? i], b[ib?[i] ?? i]);
         }
 
-        return new Tensor(y, outDims, Dtype.Bool);
+        return y;
     }
 }

@@ -84,14 +84,6 @@ public sealed partial class Tensor
         return new Tensor((double[])Data.Clone(), target, Dtype).Record(g => [g.Reshape(source)], this);
     }
 
-    /// <summary>Gives the values a new shape with the same element count.</summary>
-    /// <param name="shape">The new shape.</param>
-    public Tensor Reshape(Shape shape)
-    {
-        ArgumentNullException.ThrowIfNull(shape);
-        return Reshape(shape.ToArray());
-    }
-
     /// <summary>Inserts an axis of size one.</summary>
     /// <param name="dim">Where the axis goes; negative counts from the end.</param>
     public Tensor Unsqueeze(long dim)

@@ -140,10 +140,6 @@ public sealed partial class Tensor : IDisposable
         }
     }
 
-    /// <summary>Converts to a dtype.</summary>
-    /// <param name="dtype">The target dtype.</param>
-    public Tensor To(Dtype dtype) => Cast(dtype);
-
     /// <summary>Converts to a binding-layer scalar type.</summary>
     /// <param name="scalarType">The target type.</param>
     public Tensor To(ScalarType scalarType) => Cast(Dtype.FromRaw(scalarType));
@@ -208,9 +204,6 @@ public sealed partial class Tensor : IDisposable
     {
         data = null;
     }
-
-    /// <inheritdoc />
-    public override string ToString() => $"Tensor({Shape}, {Dtype})";
 
     internal static long ElementCount(long[] dims)
     {
