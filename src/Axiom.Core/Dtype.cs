@@ -25,9 +25,6 @@ public sealed class Dtype
     /// <summary>64-bit signed integer.</summary>
     public static Dtype Int64 { get; } = new("Int64", ScalarType.Int64, 8, false);
 
-    /// <summary>32-bit signed integer.</summary>
-    public static Dtype Int32 { get; } = new("Int32", ScalarType.Int32, 4, false);
-
     /// <summary>8-bit signed integer.</summary>
     public static Dtype Int8 { get; } = new("Int8", ScalarType.Int8, 1, false);
 
@@ -54,7 +51,6 @@ public sealed class Dtype
         ScalarType.Float64 => Float64,
         ScalarType.Float16 => Float16,
         ScalarType.Int64 => Int64,
-        ScalarType.Int32 => Int32,
         ScalarType.Int8 => Int8,
         ScalarType.Bool => Bool,
         _ => throw new ArgumentOutOfRangeException(nameof(raw), raw, "Unknown scalar type."),

@@ -17,12 +17,6 @@ public sealed class Parameter : IDisposable
     /// <summary>Gets the parameter's tensor.</summary>
     public Tensor Value { get; }
 
-    /// <summary>Gets the number of elements.</summary>
-    public long Count => Value.Count;
-
-    /// <summary>Gets a value indicating whether the parameter trains.</summary>
-    public bool RequiresGrad => Value.RequiresGrad;
-
     /// <summary>Disposes the tensor.</summary>
     public void Dispose() => Value.Dispose();
 }

@@ -3,7 +3,7 @@ using System.Collections;
 namespace Axiom.Core;
 
 /// <summary>The dimensions of a tensor, outermost first.</summary>
-public sealed class Shape : IReadOnlyList<long>, IEquatable<Shape>
+public sealed class Shape : IReadOnlyList<long>
 {
     private readonly long[] dims;
 
@@ -27,23 +27,11 @@ public sealed class Shape : IReadOnlyList<long>, IEquatable<Shape>
     /// <summary>Returns the dimensions as a read-only span.</summary>
     public ReadOnlySpan<long> AsSpan() => dims;
 
-    /// <summary>Returns a copy of the dimensions.</summary>
-    public long[] ToArray() => (long[])dims.Clone();
-
     /// <inheritdoc />
     public IEnumerator<long> GetEnumerator() => ((IEnumerable<long>)dims).GetEnumerator();
 
     /// <inheritdoc />
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-    /// <inheritdoc />
-    public bool Equals(Shape? other) => other is not null && dims.AsSpan().SequenceEqual(other.dims);
-
-    /// <inheritdoc />
-    public override bool Equals(object? obj) => Equals(obj as Shape);
-
-    /// <inheritdoc />
-    public override int GetHashCode() => dims.Aggregate(17, (hash, dim) => (hash * 31) + dim.GetHashCode());
 
     /// <inheritdoc />
     public override string ToString() => "[" + string.Join(", ", dims) + "]";

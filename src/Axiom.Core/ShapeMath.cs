@@ -1,6 +1,6 @@
 namespace Axiom.Core;
 
-/// <summary>Output shapes of the convolution and pooling ops (the PyTorch formulas), checking the arguments.</summary>
+/// <summary>Output shapes of the convolution and pooling ops (the PyTorch formulas), checking the input against them.</summary>
 public static class ShapeMath
 {
     /// <summary>The output shape of a 1-D convolution.</summary>
@@ -54,12 +54,11 @@ public static class ShapeMath
     /// <param name="ceilMode">Whether to round the window count up instead of down.</param>
     public static long[] Pool2d(long[] input, long[] kernelSize, long[] stride, long[] padding, long[] dilation, bool ceilMode)
     {
-        ArgumentNullException.ThrowIfNull(kernelSize);
-        CheckArguments("Pool2d", 2, input, stride, padding, null, dilation);
-        if (kernelSize.Length != 2 || kernelSize.Any(k => k <= 0) || padding[0] > kernelSize[0] / 2 || padding[1] > kernelSize[1] / 2)
+        CheckRank("Pool2d", 2, input);
+        if (padding[0] > kernelSize[0] / 2 || padding[1] > kernelSize[1] / 2)
         {
             throw new ArgumentException(
-                $"Pool2d expects 2 positive kernel sizes at least twice the padding, got [{string.Join(", ", kernelSize)}] and [{string.Join(", ", padding)}].",
+                $"Pool2d expects kernel sizes at least twice the padding, got [{string.Join(", ", kernelSize)}] and [{string.Join(", ", padding)}].",
                 nameof(kernelSize));
         }
 
@@ -69,15 +68,7 @@ public static class ShapeMath
     private static long[] Convolution(
         string op, int spatial, long[] input, long[] weight, long[] stride, long[] padding, long[]? outputPadding, long[] dilation, int groups)
     {
-        ArgumentNullException.ThrowIfNull(weight);
-        CheckArguments(op, spatial, input, stride, padding, outputPadding, dilation);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(groups);
-        if (weight.Length != spatial + 2 || weight[0] % groups != 0)
-        {
-            throw new ArgumentException(
-                $"{op} expects a rank-{spatial + 2} weight whose first axis divides into {groups} groups, got [{string.Join(", ", weight)}].", nameof(weight));
-        }
-
+        CheckRank(op, spatial, input);
         bool transposed = outputPadding is not null;
         long channels = transposed ? weight[0] : weight[1] * groups;
         if (input[1] != channels)
@@ -88,30 +79,13 @@ public static class ShapeMath
         return Output(op, input, transposed ? weight[1] * groups : weight[0], weight[2..], stride, padding, outputPadding, dilation, false);
     }
 
-    private static void CheckArguments(string op, int spatial, long[] input, long[] stride, long[] padding, long[]? outputPadding, long[] dilation)
+    private static void CheckRank(string op, int spatial, long[] input)
     {
         ArgumentNullException.ThrowIfNull(input);
-        ArgumentNullException.ThrowIfNull(stride);
-        ArgumentNullException.ThrowIfNull(padding);
-        ArgumentNullException.ThrowIfNull(dilation);
         if (input.Length != spatial + 2)
         {
             string layout = spatial == 1 ? "[N, C, L]" : "[N, C, H, W]";
             throw new ArgumentException($"{op} expects a rank-{spatial + 2} input {layout}, got rank {input.Length}.", nameof(input));
-        }
-
-        if (stride.Length != spatial || padding.Length != spatial || dilation.Length != spatial
-            || stride.Any(s => s <= 0) || padding.Any(p => p < 0) || dilation.Any(d => d <= 0))
-        {
-            throw new ArgumentException(
-                $"{op} expects {spatial} positive strides and dilations and {spatial} non-negative paddings.", nameof(stride));
-        }
-
-        if (outputPadding is not null
-            && (outputPadding.Length != spatial || outputPadding.Where((p, d) => p < 0 || (p >= stride[d] && p >= dilation[d])).Any()))
-        {
-            throw new ArgumentException(
-                $"{op} expects {spatial} non-negative output paddings, each smaller than the stride or the dilation.", nameof(outputPadding));
         }
     }
 

@@ -110,11 +110,6 @@ public sealed partial class Tensor
     /// <summary>A convolution from this input to <paramref name="outDims"/>, or a transposed one, plus the bias.</summary>
     private Tensor Convolve(Tensor weight, Tensor? bias, long[] outDims, long[] stride, long[] padding, long[] dilation, int groups, bool transposed)
     {
-        if (bias is not null && (bias.Rank != 1 || bias.dims[0] != outDims[1]))
-        {
-            throw new ArgumentException($"The bias must have shape [{outDims[1]}], got {bias.Shape}.", nameof(bias));
-        }
-
         long[] inDims = dims, weightDims = weight.dims;
         long[] big = transposed ? outDims : inDims, small = transposed ? inDims : outDims;
         void Taps(Action<int, int, int> tap) => ForEachTap(big, small, weightDims, stride, padding, dilation, groups, transposed, tap);

@@ -16,21 +16,13 @@ public sealed partial class Tensor
     /// <param name="other">The other operand.</param>
     public Tensor Add(Tensor other) => Arithmetic(other, static (x, y) => x + y, static (g, _, _) => g, static (g, _, _) => g);
 
-    /// <summary>Adds a scalar.</summary>
-    /// <param name="other">The scalar.</param>
-    public Tensor Add(double other) => Add(ScalarLike(other));
-
     /// <summary>Subtracts a tensor, broadcasting.</summary>
     /// <param name="other">The other operand.</param>
     public Tensor Sub(Tensor other) => Arithmetic(other, static (x, y) => x - y, static (g, _, _) => g, static (g, _, _) => -g);
 
     /// <summary>Subtracts a scalar.</summary>
     /// <param name="other">The scalar.</param>
-    public Tensor Sub(double other) => Sub(ScalarLike(other));
-
-    /// <summary>Subtracts a scalar.</summary>
-    /// <param name="other">The scalar.</param>
-    public Tensor Subtract(double other) => Sub(other);
+    public Tensor Subtract(double other) => Sub(ScalarLike(other));
 
     /// <summary>Multiplies by a tensor elementwise, broadcasting.</summary>
     /// <param name="other">The other operand.</param>

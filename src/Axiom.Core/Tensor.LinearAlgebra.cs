@@ -44,11 +44,6 @@ public sealed partial class Tensor
                 for (long t = 0; t < k; t++)
                 {
                     double av = a[aBase + (i * k) + t];
-                    if (av == 0d)
-                    {
-                        continue;
-                    }
-
                     long bRow = bBase + (t * m);
                     long yRow = yBase + (i * m);
                     for (long j = 0; j < m; j++)

@@ -64,9 +64,6 @@ public sealed partial class Tensor
         return centered.Square().Sum(dims, keepDim).Div(unbiased ? count - 1 : count);
     }
 
-    /// <summary>The largest element.</summary>
-    public Tensor Max() => Reshape(-1).Max(0).Values;
-
     /// <summary>The largest element along an axis, and its index.</summary>
     /// <param name="dim">The axis.</param>
     /// <param name="keepdim">Whether the axis stays with size one.</param>

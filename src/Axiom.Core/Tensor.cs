@@ -1,4 +1,3 @@
-using System.Numerics;
 using Scorch.Bindings;
 
 namespace Axiom.Core;
@@ -242,7 +241,6 @@ public sealed partial class Tensor : IDisposable
     private static Dtype DtypeOf<T>() => typeof(T) switch
     {
         var t when t == typeof(long) => Dtype.Int64,
-        var t when t == typeof(int) => Dtype.Int32,
         var t when t == typeof(sbyte) => Dtype.Int8,
         var t when t == typeof(bool) => Dtype.Bool,
         var t when t == typeof(double) => Dtype.Float64,

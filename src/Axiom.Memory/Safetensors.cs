@@ -15,7 +15,6 @@ public static class Safetensors
         (Dtype.Float32, "F32", (writer, value) => writer.Write((float)value), reader => reader.ReadSingle()),
         (Dtype.Float16, "F16", (writer, value) => writer.Write((Half)value), reader => (double)reader.ReadHalf()),
         (Dtype.Int64, "I64", (writer, value) => writer.Write((long)value), reader => reader.ReadInt64()),
-        (Dtype.Int32, "I32", (writer, value) => writer.Write((int)value), reader => reader.ReadInt32()),
         (Dtype.Int8, "I8", (writer, value) => writer.Write((sbyte)value), reader => reader.ReadSByte()),
         (Dtype.Bool, "BOOL", (writer, value) => writer.Write(value != 0d), reader => reader.ReadByte()),
     ];
@@ -123,7 +122,6 @@ public static class Safetensors
         ArgumentNullException.ThrowIfNull(state);
         ArgumentNullException.ThrowIfNull(directory);
         ArgumentNullException.ThrowIfNull(baseName);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maxShardSize);
         List<Dictionary<string, Tensor>> shards = [new(StringComparer.Ordinal)];
         long shardBytes = 0, totalBytes = 0;
         foreach ((string name, Tensor tensor) in state)

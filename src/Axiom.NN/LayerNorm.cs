@@ -10,18 +10,6 @@ public sealed class LayerNorm : LayerNormBase
 {
     private readonly Parameter bias;
 
-    /// <summary>Creates a layer norm with a scalar <paramref name="normalizedSize"/>.</summary>
-    public LayerNorm(long normalizedSize, double eps = 1e-5, Device? device = null)
-        : this(normalizedShape: [normalizedSize], eps, Dtype.Default, device)
-    {
-    }
-
-    /// <summary>Creates a layer norm over the trailing axes <paramref name="normalizedShape"/>.</summary>
-    public LayerNorm(long[] normalizedShape, double eps = 1e-5, Device? device = null)
-        : this(normalizedShape, eps, Dtype.Default, device)
-    {
-    }
-
     /// <summary>Creates a layer norm with the default epsilon and an explicit dtype.</summary>
     public LayerNorm(long[] normalizedShape, Dtype dtype, Device? device = null)
         : this(normalizedShape, 1e-5, dtype, device)
@@ -42,6 +30,6 @@ public sealed class LayerNorm : LayerNormBase
         EnsureTrailingMatches(input.Shape);
         Tensor centered = input.Sub(input.Mean(ReductionDims, true));
         Tensor variance = centered.Square().Mean(ReductionDims, true);
-        return centered.Mul(variance.Add(Eps).Rsqrt()).Mul(Weight.Value).Add(bias.Value);
+        return centered.Mul(variance.Add(variance.FullLike(Eps)).Rsqrt()).Mul(Weight.Value).Add(bias.Value);
     }
 }

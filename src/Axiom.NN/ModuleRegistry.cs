@@ -6,11 +6,11 @@ namespace Axiom.NN;
 /// <summary>
 /// Turns modules into <see cref="ModuleSpec"/>s and back. Each registered type names how its
 /// constructor arguments are read from a module and how a module is built from them and from its
-/// rebuilt sub-modules. The library's own layers and containers are registered from the start.
+/// rebuilt sub-modules. Registered from the start: the library's own layers and containers whose constructor arguments they expose.
 /// </summary>
 public static class ModuleRegistry
 {
-    private static readonly Dtype[] Dtypes = [Dtype.Float32, Dtype.Float64, Dtype.Float16, Dtype.Int64, Dtype.Int32, Dtype.Int8, Dtype.Bool];
+    private static readonly Dtype[] Dtypes = [Dtype.Float32, Dtype.Float64, Dtype.Float16, Dtype.Int64, Dtype.Int8, Dtype.Bool];
 
     private static readonly ConcurrentDictionary<string, Registration> Registrations = new(StringComparer.Ordinal);
 

@@ -8,9 +8,6 @@ public enum ScalarType
     /// <summary>8-bit signed integer.</summary>
     Int8,
 
-    /// <summary>32-bit signed integer.</summary>
-    Int32,
-
     /// <summary>64-bit signed integer.</summary>
     Int64,
 

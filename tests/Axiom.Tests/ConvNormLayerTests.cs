@@ -79,7 +79,7 @@ public class ConvNormLayerTests
     [Fact]
     public void LayerNormAndRmsNormNormalizeTrailingRows()
     {
-        var norm = new LayerNorm([4L]);
+        var norm = new LayerNorm([4L], Dtype.Default);
         Tensor x = F([1, 2, 3, 6, -2, 0, 0, 2], 2, 4);
         Tensor y = norm.Forward(x);
         foreach (double[] row in y.ToArray().Chunk(4))

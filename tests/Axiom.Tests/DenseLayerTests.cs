@@ -58,7 +58,7 @@ public class DenseLayerTests
         var linear = new Linear(outFeatures: 3);
         Assert.Throws<InvalidOperationException>(() => linear.Forward(Random(2, 5)));
         Assert.Equal(new Shape(2, 3), linear.Build(new Shape(2, 5)));
-        Assert.Equal(new Shape(5, 3), linear.NamedParameters().Single(p => p.Key == "weight").Value.Value.Shape);
+        Assert.Equal([5L, 3], linear.NamedParameters().Single(p => p.Key == "weight").Value.Value.Shape);
         Assert.Equal(new Shape(2, 3), linear.Forward(Random(2, 5)).Shape);
         Assert.Throws<ArgumentException>(() => linear.OutputShape(new Shape(2, 4)));
     }

@@ -30,6 +30,7 @@ public class TensorCoreTests
         product.Sum().Backward();
         Assert.Equal([11d, 15, 11, 15], a.Grad()!.ToArray());
         Assert.Equal([4d, 4, 6, 6], b.Grad()!.ToArray());
+        Assert.True(double.IsNaN(Leaf([0, 1], 1, 2).Matmul(Leaf([double.NaN, 2], 2, 1)).ToScalar<double>()));
     }
 
     [Fact]
