@@ -13,7 +13,7 @@ public sealed partial class Tensor
         ArgumentNullException.ThrowIfNull(other);
         if (Rank == 1)
         {
-            return Unsqueeze(0).Matmul(other).Squeeze(-2);
+            return Unsqueeze(0).Matmul(other).Squeeze(other.Rank == 1 ? -1 : -2);
         }
 
         if (other.Rank == 1)

@@ -101,7 +101,7 @@ public sealed partial class Tensor : IDisposable
         var data = new double[values.Length];
         for (int i = 0; i < values.Length; i++)
         {
-            data[i] = values[i] is bool flag ? (flag ? 1d : 0d) : Convert.ToDouble(values[i]);
+            data[i] = values[i] is bool flag ? (flag ? 1d : 0d) : values[i] is Half half ? (double)half : Convert.ToDouble(values[i]);
         }
 
         return new Tensor(data, dims, dtype ?? DtypeOf<T>());
@@ -240,7 +240,7 @@ public sealed partial class Tensor : IDisposable
 
     private static Dtype DtypeOf<T>() => typeof(T) switch
     {
-        var t when t == typeof(long) => Dtype.Int64,
+        var t when t == typeof(long) || t == typeof(int) => Dtype.Int64,
         var t when t == typeof(sbyte) => Dtype.Int8,
         var t when t == typeof(bool) => Dtype.Bool,
         var t when t == typeof(double) => Dtype.Float64,

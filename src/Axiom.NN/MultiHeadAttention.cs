@@ -484,11 +484,12 @@ public sealed class MultiHeadAttention : Module
     }
 
     /// <summary>
-    /// Adds a positional score bias onto a keep-mask; when either one is absent, the other
-    /// passes through unchanged.
+    /// Adds a positional score bias onto a mask, a boolean keep-mask first made additive (log of
+    /// 1 is 0, log of 0 is -∞); when either one is absent, the other passes through unchanged.
     /// </summary>
     private static Tensor? Combine(Tensor? mask, Tensor? bias)
     {
-        return mask is null ? bias : bias is null ? mask : mask.Add(bias);
+        return mask is null ? bias : bias is null ? mask
+            : mask.Dtype == Dtype.Bool ? mask.Cast(bias.Dtype).Log().Add(bias) : mask.Add(bias);
     }
 }

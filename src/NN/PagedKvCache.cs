@@ -164,6 +164,19 @@ namespace Axiom.NN
                 throw new System.ArgumentException($"{nameof(PagedKvCache)}.{nameof(this.Append)} requires the key and value position axes to agree, got {appended} and {value.Shape[2]}.", nameof(value));
             }
 
+            // The blocks every row needs are counted first, so an exhausted pool appends no row.
+            int needed = 0;
+            foreach (int id in sequenceIds)
+            {
+                Sequence sequence = this.Get(id);
+                needed += ((sequence.Length + (int)appended + this.blockSize - 1) / this.blockSize) - sequence.Blocks.Count;
+            }
+
+            if (needed > this.freeBlocks.Count)
+            {
+                throw new System.InvalidOperationException($"{nameof(PagedKvCache)} pool exhausted: the append needs {needed} blocks and {this.freeBlocks.Count} are free. Retire sequences or raise blockCapacity.");
+            }
+
             // Rows are appended one sequence at a time, each into its own block list. The row
             // views are disposed once the row has been written.
             for (int row = 0; row < sequenceIds.Count; row++)

@@ -43,6 +43,8 @@ public class AttentionModelTests
         Tensor memory = Random(2, 4, 8);
         Tensor changed = Tensor.Cat([memory.Narrow(1, 0, 2), Random(2, 1, 8), memory.Narrow(1, 3, 1)], 1);
         Close(attention.Forward(x, memory, memory, mask), attention.Forward(x, changed, changed, mask));
+        var biased = new MultiHeadAttention(8, 2, positional: new ZeroBias());
+        Close(biased.Forward(x, memory, memory, mask), biased.Forward(x, changed, changed, mask));
 
         Assert.Equal([2, 3, 8], new MultiHeadAttention(8, 2, numKvHeads: 1).Forward(x).Shape.ToArray());
         Assert.Throws<ArgumentException>(() => new MultiHeadAttention(8, 3));
@@ -169,6 +171,11 @@ public class AttentionModelTests
 
         // All three blocks are held; retiring a returns its two.
         Assert.Throws<InvalidOperationException>(() => cache.Append([b], Slice(1, 0), Slice(1, 0)));
+
+        // a still has room, b does not: the failed append leaves a unchanged.
+        Tensor both = Tensor.Cat([Slice(1, 0), Slice(1, 0)], 0);
+        Assert.Throws<InvalidOperationException>(() => cache.Append([a, b], both, both));
+        Assert.Equal(3, cache.LengthOf(a));
         cache.Retire(a);
         cache.Append([b], Slice(3, 0), Slice(3, 0));
         Assert.Equal(5, cache.LengthOf(b));
@@ -221,5 +228,16 @@ public class AttentionModelTests
         }
 
         Assert.Equal(1, (Loss(1e-5) - Loss(-1e-5)) / (2e-5 * first.Grads.Sum(g => g * g)), 3);
+    }
+
+    /// <summary>A scheme that adds a zero score bias, so masked attention takes the combined path.</summary>
+    private sealed class ZeroBias : IPositionalScheme
+    {
+        public Tensor EncodeInput(Tensor embedding, int offset) => embedding;
+
+        public (Tensor Query, Tensor Key) RotateQueryKey(Tensor query, Tensor key, int queryOffset, int keyOffset) => (query, key);
+
+        public Tensor ScoreBias(long queryLength, long keyLength, int queryOffset, Dtype dtype, Device? device) =>
+            Tensor.Zeros([1, 1, queryLength, keyLength], dtype);
     }
 }

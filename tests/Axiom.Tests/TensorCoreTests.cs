@@ -31,6 +31,18 @@ public class TensorCoreTests
         Assert.Equal([11d, 15, 11, 15], a.Grad()!.ToArray());
         Assert.Equal([4d, 4, 6, 6], b.Grad()!.ToArray());
         Assert.True(double.IsNaN(Leaf([0, 1], 1, 2).Matmul(Leaf([double.NaN, 2], 2, 1)).ToScalar<double>()));
+        Assert.Equal(11d, Leaf([1, 2], 2).Matmul(Leaf([3, 4], 2)).ToScalar<double>());
+    }
+
+    [Fact]
+    public void FromArrayKeepsHalfAndIntValues()
+    {
+        Tensor half = Tensor.FromArray(new[] { (Half)1.5 });
+        Assert.Equal(Dtype.Float16, half.Dtype);
+        Assert.Equal([1.5], half.ToArray());
+        Tensor ints = Tensor.FromArray(new[] { 16777217 });
+        Assert.Equal(Dtype.Int64, ints.Dtype);
+        Assert.Equal(16777217L, ints.ToScalar<long>());
     }
 
     [Fact]

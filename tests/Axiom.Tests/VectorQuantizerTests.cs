@@ -64,7 +64,7 @@ public class VectorQuantizerTests
             AssertClose(output.Quantized.ToArray(), vq.Dequantize(codes).ToArray());
         }
 
-        Assert.Throws<ArgumentException>(() => vq.Dequantize(Tensor.FromArray<int>([0, 1], [2])));
+        Assert.Throws<ArgumentException>(() => vq.Dequantize(Tensor.FromArray<double>([0, 1], [2])));
         Assert.Throws<ArgumentException>(() => vq.Quantize(Input(2, 5, 3)));
         Assert.Throws<ArgumentException>(() => vq.ForwardWithLoss(Input(2, 5, 3)));
     }

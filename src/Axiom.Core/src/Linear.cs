@@ -247,6 +247,12 @@ public sealed class Linear : Module
             return;
         }
 
+        if (qatEnabled)
+        {
+            throw new InvalidOperationException(
+                "This Linear is in quantization-aware training; call ConvertQuantizationAwareTraining to quantize it.");
+        }
+
         if (weight is null)
         {
             throw new InvalidOperationException(

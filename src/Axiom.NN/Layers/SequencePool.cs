@@ -101,8 +101,8 @@ public sealed class SequencePool : Module
     {
         long batch = input.Shape[0];
         long width = input.Shape[2];
-        Tensor index = lengths.Subtract(1).Reshape([batch, 1, 1]).BroadcastTo(new long[] { batch, 1, width });
-        return input.Gather(dim: 1, index).Squeeze(1);
+        Tensor index = lengths.ClampMin(1).Subtract(1).Reshape([batch, 1, 1]).BroadcastTo(new long[] { batch, 1, width });
+        return input.Gather(dim: 1, index).Squeeze(1).MaskedFill(lengths.Eq(0).Reshape([batch, 1]), 0);
     }
 
     private static SequenceMaskScope Validate(SequenceMaskScope scope, Tensor input)

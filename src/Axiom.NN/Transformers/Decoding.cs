@@ -150,7 +150,7 @@ public static class Decode
         using (new NoGradScope())
         {
             var (anchor, stateAfterPrompt) = Prime(prompts.Narrow(1, 0, shortest), initialState, step);
-            Tensor promptLengthsOnDevice = promptLengths.To(ScalarType.Int64);
+            Tensor promptLengthsOnDevice = promptLengths.To(ScalarType.Int64, false, false, prompts.Device);
             Tensor eosMask = Tensor.Full([1], eos, Dtype.Int64, prompts.Device);
             var prompting = Tensor.Full([rows], true, Dtype.Bool, prompts.Device);
 
