@@ -1,4 +1,4 @@
-using Scorch.Bindings;
+using ScalarType = TorchSharp.torch.ScalarType;
 
 namespace Axiom.Core;
 

@@ -85,7 +85,7 @@ public static class DecodeStrategy
 
             var uniforms = Tensor.FromArray(
                 draws, [batch, 1], logits.Dtype, logits.Device);
-            return cumulative.Lt(uniforms).Sum(1, false, Scorch.Bindings.ScalarType.Int64).ClampMax(vocabulary - 1);
+            return cumulative.Lt(uniforms).Sum(1, false, TorchSharp.torch.ScalarType.Int64).ClampMax(vocabulary - 1);
         }
     }
 }

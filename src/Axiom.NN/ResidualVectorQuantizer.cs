@@ -1,7 +1,6 @@
 namespace Axiom.NN;
 
 using Axiom.Core;
-using Scorch.Bindings;
 
 /// <summary>
 /// Residual vector quantizer: a stack of <see cref="VectorQuantizer"/>s, each quantizing the

@@ -1,6 +1,6 @@
 using System;
 using Axiom.Core;
-using Scorch.Bindings;
+using ScalarType = TorchSharp.torch.ScalarType;
 
 namespace Axiom.NN;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Axiom.Core;
-using Scorch.Bindings;
 
 namespace Axiom.NN;
 

@@ -1,5 +1,5 @@
 using Axiom.Core;
-using Scorch.Bindings;
+using ScalarType = TorchSharp.torch.ScalarType;
 
 namespace Axiom.NN;
 

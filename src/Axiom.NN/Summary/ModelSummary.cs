@@ -14,7 +14,7 @@ namespace Axiom.NN;
 /// Shapes use the same fixed spellings saved in weight metadata, including
 /// <c>?</c> for dynamic axes. A summary is diagnostic metadata and performs no
 /// model computation after the optional observed forward in
-/// <see cref="Module.Summary(System.Func{Module, Axiom.Core.Tensor},System.Int32,System.Nullable{Scorch.Bindings.ScalarType},System.String[])"/>.
+/// <see cref="Module.Summary(System.Func{Module, Axiom.Core.Tensor},System.Int32,System.Nullable{TorchSharp.torch.ScalarType},System.String[])"/>.
 /// </remarks>
 public sealed class ModelSummary
 {

@@ -1,6 +1,6 @@
 using Axiom.Core;
 using Axiom.Memory;
-using Scorch.Bindings;
+using ScalarType = TorchSharp.torch.ScalarType;
 using System;
 using System.Collections.Generic;
 using System.Linq;
