@@ -103,8 +103,8 @@ public sealed partial class Tensor
             }
         });
 
-        Dtype result = dtype is { } raw ? Dtype.FromRaw(raw) : Dtype.IsFloatingPoint ? Dtype : Dtype.Int64;
-        return new Tensor(y, dims, result).Record(g => [g.Flip(axis).Cumsum(axis).Flip(axis)], this);
+        Dtype resultDtype = dtype is { } raw ? Dtype.FromRaw(raw) : Dtype.IsFloatingPoint ? Dtype : Dtype.Int64;
+        return new Tensor(y, dims, resultDtype).Record(g => [g.Flip(axis).Cumsum(axis).Flip(axis)], this);
     }
 
     /// <summary>The log of the running sum of exponentials along an axis.</summary>

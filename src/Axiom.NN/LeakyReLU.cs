@@ -8,9 +8,9 @@ namespace Axiom.NN;
 /// negative input.
 /// </summary>
 /// <remarks>
-/// The stateless counterpart to <see cref="Relu"/>. A small negative slope keeps a small
-/// gradient flowing through the negative half of the line, which plain <see cref="Relu"/> does
-/// not — that keeps neurons from dying. A slope of zero degenerates to <see cref="Relu"/>.
+/// The stateless counterpart to <see cref="ReLU"/>. A small negative slope keeps a small
+/// gradient flowing through the negative half of the line, which plain <see cref="ReLU"/> does
+/// not — that keeps neurons from dying. A slope of zero degenerates to <see cref="ReLU"/>.
 /// </remarks>
 public sealed class LeakyReLU : Module
 {

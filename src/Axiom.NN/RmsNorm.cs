@@ -33,7 +33,7 @@ public sealed class RMSNorm : LayerNormBase
         var squared = input.Square();
         var mean = squared.Mean(ReductionDims, true);
         var shifted = mean.Add(mean.FullLike(Eps));
-        var denominator = shifted.Rsqrt();
-        return input.Mul(denominator).Mul(Weight!.Value);
+        var inverseRms = shifted.Rsqrt();
+        return input.Mul(inverseRms).Mul(Weight.Value);
     }
 }

@@ -160,10 +160,10 @@ public sealed class VectorQuantizer : Module
 
     private Tensor Nearest(Tensor flat)
     {
-        Tensor values = flat.Mul(flat).Sum([1], keepDimensions: true);
-        Tensor codes = codebook.Mul(codebook).Sum([1]);
-        Tensor transposed = flat.Matmul(codebook.T());
-        Tensor distances = values.Sub(transposed.Add(transposed)).Add(codes);
+        Tensor inputSquaredNorms = flat.Mul(flat).Sum([1], keepDimensions: true);
+        Tensor codeSquaredNorms = codebook.Mul(codebook).Sum([1]);
+        Tensor dotProducts = flat.Matmul(codebook.T());
+        Tensor distances = inputSquaredNorms.Sub(dotProducts.Add(dotProducts)).Add(codeSquaredNorms);
         return distances.Argmin(1);
     }
 

@@ -29,7 +29,7 @@ public abstract class BatchNorm : Module
         weight = RegisterParameter(nameof(weight), Init.Ones, [numFeatures], dtype, device);
         bias = RegisterParameter(nameof(bias), Init.Zeros, [numFeatures], dtype, device);
         runningMean = RegisterBuffer("running_mean", Tensor.Zeros([numFeatures], dtype, device));
-        runningVar = RegisterBuffer("running_var", Tensor.Full([numFeatures], (Scalar)1.0, dtype, device));
+        runningVar = RegisterBuffer("running_var", Tensor.Full([numFeatures], 1.0, dtype, device));
     }
 
     /// <summary>Feature (channel) count.</summary>
@@ -61,21 +61,21 @@ public abstract class BatchNorm : Module
         {
             var mean = runningMean.Reshape(paramShape);
             var runningVariance = runningVar.Reshape(paramShape);
-            var invStd = runningVariance.Add(runningVariance.FullLike((Scalar)eps)).Rsqrt();
+            var invStd = runningVariance.Add(runningVariance.FullLike(eps)).Rsqrt();
             return input.Sub(mean).Mul(invStd).Mul(weightView).Add(biasView);
         }
 
         var dims = ReductionDims(rank);
-        var mean2 = input.Mean(dims, keepDim: true);
+        var batchMean = input.Mean(dims, keepDim: true);
         var variance = input.Var(dims, unbiased: false, keepDim: true);
-        var inv = variance.Add(variance.FullLike((Scalar)eps)).Rsqrt();
-        var normalized = input.Sub(mean2).Mul(inv).Mul(weightView).Add(biasView);
+        var inv = variance.Add(variance.FullLike(eps)).Rsqrt();
+        var normalized = input.Sub(batchMean).Mul(inv).Mul(weightView).Add(biasView);
         using (new NoGradScope())
         {
-            var batchMean = mean2.Reshape([numFeatures]);
+            var flatBatchMean = batchMean.Reshape([numFeatures]);
             // The running variance tracks the unbiased batch variance.
             var unbiasedVar = input.Var(dims, unbiased: true, keepDim: false);
-            runningMean = UpdateBuffer("running_mean", runningMean.Lerp(batchMean, momentum));
+            runningMean = UpdateBuffer("running_mean", runningMean.Lerp(flatBatchMean, momentum));
             runningVar = UpdateBuffer("running_var", runningVar.Lerp(unbiasedVar, momentum));
         }
         return normalized;
