@@ -42,7 +42,7 @@ using Axiom.Core;
 /// <para>
 /// <b>Memory masks.</b> The mask is a boolean keep-mask broadcastable against the
 /// <c>[N, Heads, TQuery, TKey]</c> scores, <c>true</c> meaning "attend" (for example
-/// <c>querySpec.Padding(keyLengths)</c> over a rank-three <c>[N, 1, TKey]</c> mask). Padded score
+/// a rank-three <c>[N, 1, TKey]</c> key-padding mask). Padded score
 /// positions are then set to zero weight and every weight row renormalised — a true mask, not additive
 /// score bias.
 /// </para>
@@ -304,7 +304,7 @@ public sealed class MultiHeadAttention : Module
     /// <paramref name="sequenceIds"/> names the cache entry each row belongs to; the sequences need not
     /// share a length — <see cref="PagedKvCache.Gather"/> returns the gathered keys and values together
     /// with a mask over their padding — so the projections run as one batched GEMM. The caller owns the
-    /// id lifecycle: register a sequence before its first step and <see cref="PagedKvCache.Remove"/> it
+    /// id lifecycle: admit a sequence before its first step and <see cref="PagedKvCache.Retire"/> it
     /// when its sequence ends.
     /// </para>
     /// <para>
@@ -356,7 +356,7 @@ public sealed class MultiHeadAttention : Module
         }
 
         cache.Append(sequenceIds, newKey, newValue);
-        (Tensor key, Tensor value, Tensor mask) = cache.Gather(sequenceIds, queryHeads.Dtype);
+        (Tensor key, Tensor value, Tensor? mask) = cache.Gather(sequenceIds, queryHeads.Dtype);
         Tensor? scoreBias = this.positional?.ScoreBias(
             queryHeads.Shape[^2],
             key.Shape[^2],

@@ -9,7 +9,7 @@ namespace Axiom.NN
     /// </summary>
     /// <remarks>
     /// <para>
-    /// A <see cref="KVCache"/> belongs to one decode and pads every slot to a common length, so N
+    /// An <see cref="AttentionCache"/> belongs to one decode and pads every slot to a common length, so N
     /// sequences carry N independent buffers. A paged cache instead owns a single pool of <c>NumKvHeads × BlockSize × HeadDim</c> blocks that
     /// every admitted sequence draws from, block by block as it grows. Ragged lengths cost no
     /// padding, and retiring a sequence returns its blocks to the pool for reuse — the basis of

@@ -132,7 +132,7 @@ public static class SpeculativeStrategy
             // One uniform per token, drawn independently of the proposal. A token is kept when
             // the draw falls under the ratio, which it does with probability min(1, p/q).
             Tensor draws = Draw(proposed.Shape[0], draft.Dtype, draft.Device);
-            Tensor accepted = draws.Lt(ratio).Cast(Dtype.Bool);
+            Tensor accepted = draws.Lt(ratio);
 
             // The distribution a position is redrawn from at a rejection: the normalised positive
             // part of (target − draft). This is what restores the target's distribution exactly
@@ -184,13 +184,13 @@ public static class SpeculativeStrategy
             RandomState state = random ?? RandomState.Default;
 
             // One scalar per row, drawn from the explicit stream.
-            var row = new double[rows];
-            for (int i = 0; i < row.Length; i++)
+            var draws = new double[rows];
+            for (int i = 0; i < draws.Length; i++)
             {
-                row[i] = state.NextUniform(0.0, 1.0);
+                draws[i] = state.NextUniform(0.0, 1.0);
             }
 
-            return Tensor.FromArray<double>(row, stackalloc long[] { rows }, dtype, device);
+            return Tensor.FromArray<double>(draws, stackalloc long[] { rows }, dtype, device);
         }
     }
 }

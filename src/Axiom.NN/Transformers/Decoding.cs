@@ -95,15 +95,15 @@ public static class Decode
         using var results = new DisposeScope();
         Tensor tokens = Generate(start, initialState, step, strategy, maxLength);
         Tensor eosMask = tokens.Eq(Tensor.Full([1], eos, tokens.Dtype, tokens.Device));
-        Tensor lengths = eosMask.Cumsum(1, ScalarType.Int64)
+        Tensor lengthMask = eosMask.Cumsum(1, ScalarType.Int64)
             .Sub(eosMask.To(ScalarType.Int64))
             .Lt(1);
-        Tensor padded = tokens.MaskedFill(lengths.LogicalNot(), pad);
-        Tensor eosCounts = lengths.Sum(dimension: 1, dtype: ScalarType.Int64);
+        Tensor padded = tokens.MaskedFill(lengthMask.LogicalNot(), pad);
+        Tensor validLengths = lengthMask.Sum(dimension: 1, dtype: ScalarType.Int64);
         results.MoveToParent(padded.Handle);
-        results.MoveToParent(lengths.Handle);
-        results.MoveToParent(eosCounts.Handle);
-        return new GeneratedBatch(padded, lengths, eosCounts);
+        results.MoveToParent(lengthMask.Handle);
+        results.MoveToParent(validLengths.Handle);
+        return new GeneratedBatch(padded, lengthMask, validLengths);
     }
 
     public static GeneratedBatch GenerateRagged<TState>(
@@ -146,13 +146,13 @@ public static class Decode
         using var results = new DisposeScope();
         Tensor padded;
         Tensor lengthMask;
-        Tensor eosCounts;
+        Tensor validLengths;
         using (new NoGradScope())
         {
             var (anchor, stateAfterPrompt) = Prime(prompts.Narrow(1, 0, shortest), initialState, step);
             Tensor promptLengthsOnDevice = promptLengths.To(ScalarType.Int64, false, false, prompts.Device);
-            Tensor eosMask = Tensor.Full([1], eos, Dtype.Int64, prompts.Device);
-            var prompting = Tensor.Full([rows], true, Dtype.Bool, prompts.Device);
+            Tensor eosToken = Tensor.Full([1], eos, Dtype.Int64, prompts.Device);
+            var active = Tensor.Full([rows], true, Dtype.Bool, prompts.Device);
 
             // A batch whose rows finish their prompt columns at different steps
             // cannot be one prefill, so decoding starts at the shortest row and
@@ -177,16 +177,16 @@ public static class Decode
                 Tensor promptAnchor = prompts.Select(1, promptColumn)
                     .Mul(forcing.To(ScalarType.Int64))
                     .Add(pick.Mul(forcing.LogicalNot().To(ScalarType.Int64)));
-                var forcedStep = promptLengthsOnDevice.Le(column);
+                var pastPrompt = promptLengthsOnDevice.Le(column);
                 var generatedAfterPrompt = promptLengthsOnDevice.Le(column - (maxNewTokens - 1));
-                var reachedEos = pick.Eq(eosMask);
-                var generatedStep = forcedStep.LogicalAnd(
+                var reachedEos = pick.Eq(eosToken);
+                var finished = pastPrompt.LogicalAnd(
                     reachedEos.LogicalOr(generatedAfterPrompt));
-                prompting = prompting.LogicalAnd(generatedStep.LogicalNot());
-                anchor = promptAnchor.MaskedFill(prompting.LogicalNot(), pad);
+                active = active.LogicalAnd(finished.LogicalNot());
+                anchor = promptAnchor.MaskedFill(active.LogicalNot(), pad);
                 prompted = column;
 
-                if (!prompting.ToArray<bool>().Any(alive => alive))
+                if (!active.ToArray<bool>().Any(alive => alive))
                     break;
             }
 
@@ -200,17 +200,17 @@ public static class Decode
             }
             Tensor columns = Tensor.FromArray<long>(generationColumns, [rows, maxNewTokens], prompts.Device);
             Tensor gathered = Tensor.Stack(picks, 1).Gather(1, columns);
-            Tensor generatedEosMask = gathered.Eq(eosMask);
+            Tensor generatedEosMask = gathered.Eq(eosToken);
             lengthMask = generatedEosMask.Cumsum(1, ScalarType.Int64)
                 .Sub(generatedEosMask.To(ScalarType.Int64))
                 .Lt(1);
             padded = gathered.MaskedFill(lengthMask.LogicalNot(), pad);
-            eosCounts = lengthMask.Sum(dimension: 1, dtype: ScalarType.Int64);
+            validLengths = lengthMask.Sum(dimension: 1, dtype: ScalarType.Int64);
         }
         results.MoveToParent(padded.Handle);
         results.MoveToParent(lengthMask.Handle);
-        results.MoveToParent(eosCounts.Handle);
-        return new GeneratedBatch(padded, lengthMask, eosCounts);
+        results.MoveToParent(validLengths.Handle);
+        return new GeneratedBatch(padded, lengthMask, validLengths);
     }
 
     /// <summary>
@@ -297,8 +297,8 @@ public static class Decode
 
                     // The recurrent carry is reshuffled by these same parents,
                     // so each surviving lane continues from its parent's state.
-                    var state_next = reorder(state, parentLanes);
-                    return (chosen, (state_next, chosen, valuesTensor, sequences));
+                    var nextState = reorder(state, parentLanes);
+                    return (chosen, (nextState, chosen, valuesTensor, sequences));
                 }).Item2;
 
             // Each input's best surviving lane by cumulative score.
@@ -383,8 +383,8 @@ public static class Decode
 
         using var generation = new DisposeScope();
         Tensor padded;
-        Tensor lengths;
-        Tensor eosCounts;
+        Tensor lengthMask;
+        Tensor validLengths;
         using (new NoGradScope())
         {
             var columns = SpeculativeColumns(
@@ -400,16 +400,16 @@ public static class Decode
                 pad: pad);
             Tensor tokens = Tensor.Stack(columns, 1).Narrow(1, 0, maxNewTokens);
             Tensor eosMask = tokens.Eq(Tensor.Full([1], eos, tokens.Dtype, tokens.Device));
-            lengths = eosMask.Cumsum(1, ScalarType.Int64)
+            lengthMask = eosMask.Cumsum(1, ScalarType.Int64)
                 .Sub(eosMask.To(ScalarType.Int64))
                 .Lt(1);
-            padded = tokens.MaskedFill(lengths.LogicalNot(), pad);
-            eosCounts = lengths.Sum(dimension: 1, dtype: ScalarType.Int64);
+            padded = tokens.MaskedFill(lengthMask.LogicalNot(), pad);
+            validLengths = lengthMask.Sum(dimension: 1, dtype: ScalarType.Int64);
         }
         generation.MoveToParent(padded.Handle);
-        generation.MoveToParent(lengths.Handle);
-        generation.MoveToParent(eosCounts.Handle);
-        return new GeneratedBatch(padded, lengths, eosCounts);
+        generation.MoveToParent(lengthMask.Handle);
+        generation.MoveToParent(validLengths.Handle);
+        return new GeneratedBatch(padded, lengthMask, validLengths);
     }
 
     private static List<Tensor> SpeculativeColumns<TDraft, TTarget>(
