@@ -60,13 +60,13 @@ public sealed class FeedForward : Module
 
         this.embedDim = embedDim;
         this.feedForwardDim = feedForwardDim;
-        var primitive = activation is null
+        var activationModule = activation is null
             ? new ReLU()
             : activation() ?? throw new ArgumentNullException(
                 nameof(activation), "The activation factory produced a null module.");
         layers = RegisterModule("layers", new Sequential(
             new Linear(embedDim, feedForwardDim, dtype, true, device),
-            primitive,
+            activationModule,
             new Dropout(dropout),
             new Linear(feedForwardDim, embedDim, dtype, true, device)));
     }

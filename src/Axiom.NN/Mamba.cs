@@ -104,8 +104,7 @@ public sealed class Mamba : Module
         var window = Tensor.Cat([state0.Conv, value.Unsqueeze(2)], 2);
         var convolved = window.Mul(conv.Weight.Reshape(InnerDim, ConvKernel))
             .Sum(2, false, null);
-        var convolvedBias = conv.BiasOrNull;
-        convolved = convolvedBias is { } bias ? convolved.Add(bias) : convolved;
+        convolved = conv.BiasOrNull is { } bias ? convolved.Add(bias) : convolved;
         convolved = convolved.Silu();
 
         var projections = xProj.Forward(convolved);

@@ -26,7 +26,7 @@ namespace Axiom.NN
     /// <para>
     /// The encoding table is built once at construction and held as a buffer, so it follows the
     /// module across <see cref="Module.To(Device)"/> and <see cref="Module.To(Dtype)"/> and is
-    /// covered by <see cref="Module.Snapshot"/> without ever being updated by an optimizer.
+    /// covered by <see cref="Module.CaptureState"/> without ever being updated by an optimizer.
     /// Deriving it from constants rather than learning it is what makes the output a pure
     /// function of the input and state tree rather than of random draws made at build time.
     /// </para>
@@ -147,12 +147,12 @@ namespace Axiom.NN
                 // 10000^(2i / EmbedDim), with the pair index i = dim / 2 shared by both members.
                 for (int dim = 0; dim < embedDim; dim++)
                 {
-                    double rate = position / System.Math.Pow(10000d, 2d * (dim / 2) / embedDim);
-                    values[(position * embedDim) + dim] = dim % 2 == 0 ? System.Math.Sin(rate) : System.Math.Cos(rate);
+                    double angle = position / System.Math.Pow(10000d, 2d * (dim / 2) / embedDim);
+                    values[(position * embedDim) + dim] = dim % 2 == 0 ? System.Math.Sin(angle) : System.Math.Cos(angle);
                 }
             }
 
-            return Tensor.FromArray(values, [(long)maxLength, embedDim], dtype, device);
+            return Tensor.FromArray(values, [maxLength, embedDim], dtype, device);
         }
     }
 }

@@ -82,7 +82,7 @@ public sealed class SsmLanguageModel : Module
     /// <summary>
     /// Decodes the token at the next position of every beam, reading each
     /// block's state and returning the advanced one. The output is the head
-    /// applied to the embedded step.
+    /// applied to the decoded step.
     /// </summary>
     public (Tensor Output, SsmDecodeState State) DecodeStep(Tensor token, SsmDecodeState state)
     {

@@ -136,7 +136,7 @@ public sealed class TransformerDecoderLayer : Module
     {
         ArgumentNullException.ThrowIfNull(query);
 
-        (Tensor selfAttended, AttentionCache selfAttention) = this.selfAttention.StepSelfAttention(
+        (Tensor selfAttended, AttentionCache selfAttentionCache) = selfAttention.StepSelfAttention(
             query,
             cache.SelfAttention);
         Tensor withSelfAttention = selfAttentionNorm.Forward(
@@ -149,7 +149,7 @@ public sealed class TransformerDecoderLayer : Module
             withSelfAttention.Add(dropout.Forward(crossAttended)));
 
         Tensor output = feedForward.Forward(withCrossAttention);
-        DecoderLayerCache updated = cache with { SelfAttention = selfAttention };
+        DecoderLayerCache updated = cache with { SelfAttention = selfAttentionCache };
         return (
             feedForwardNorm.Forward(
                 withCrossAttention.Add(dropout.Forward(output))),

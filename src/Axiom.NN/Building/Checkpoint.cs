@@ -33,7 +33,7 @@ public sealed class Checkpoint
     public Tensor Apply(Func<Tensor, Tensor> forward)
     {
         ArgumentNullException.ThrowIfNull(forward);
-        var seed = (long)RandomState.Default.NextUniform(1, 2147483647);
+        var seed = (long)RandomState.Default.NextUniform(1, int.MaxValue);
         var boundary = head;
         Tensor result;
         using (var scope = new DisposeScope())

@@ -13,8 +13,8 @@ namespace Axiom.NN;
 /// closed form built from a cumulative sum of the decay exponents.
 /// </para>
 /// <para>
-/// With the state starting at zero, x_t = Σ_{j≤t} exp(Σ_{j&lt;i≤t} A·Δ_i) · Δ_j·x_j·B_j, and the
-/// readout is y_t = C_t · x_t + D·x_t. The sum runs in log space, which needs a positive argument,
+/// With the state starting at zero, h_t = Σ_{j≤t} exp(Σ_{j&lt;i≤t} A·Δ_i) · Δ_j·x_j·B_j, and the
+/// readout is y_t = C_t · h_t + D·x_t. The sum runs in log space, which needs a positive argument,
 /// so the positive and the negative update terms are scanned separately and subtracted. Their
 /// magnitudes are floored at a tiny positive value so the logarithm stays defined.
 /// </para>
