@@ -238,7 +238,7 @@ public sealed class Linear : Module
     /// <remarks>
     /// Inference-only: the quantized weight is not trainable, and disposing the layer releases
     /// the quantized buffers. A checkpoint saved from a quantized layer holds the int8 values
-    /// and scales, and <c>Model.Load</c> on a layer quantized the same way round-trips losslessly.
+    /// and scales, and <c>Module.Load</c> on a layer quantized the same way round-trips losslessly.
     /// </remarks>
     public void Quantize(QuantScheme scheme)
     {
@@ -486,7 +486,7 @@ public sealed class Linear : Module
     /// <remarks>
     /// A pure shape-transformer, predicted exactly: replaces the trailing dimension with the
     /// configured <see cref="OutFeatures"/> while preserving leading dimensions and rank. Raises
-    /// when the input's trailing dimension does not match the configured computed input, so a
+    /// when the input's trailing dimension does not match the configured in-features, so a
     /// wiring mistake surfaces here rather than as an error mid-forward pass.
     /// </remarks>
     public override Shape OutputShape(Shape inputShape)
@@ -519,7 +519,7 @@ public sealed class Linear : Module
     /// </remarks>
     public override Shape Build(Shape inputShape)
     {
-        // Already built eagerly: just validate and report shape.
+        // Not built yet: materialize from the input's trailing dimension first.
         if (weight is null && quantizedWeight is null)
         {
             if (inputShape.Rank < 1)

@@ -898,8 +898,7 @@ public abstract class Module : IParameterSource, IDisposable
     {
         (long parameters, long trainable) = module.OwnParameterCounts();
         Shape? output = TryOutputShape(module, input);
-        ModuleSummaryEntry entry;
-        into.Add(entry = new ModuleSummaryEntry
+        into.Add(new ModuleSummaryEntry
         {
             Name = name,
             Type = module.GetType().Name,

@@ -4,7 +4,7 @@ namespace Axiom.NN
 
     /// <summary>
     /// An owned, value-independent copy of a model's parameters, made by
-    /// <see cref="Module.Snapshot"/>.
+    /// <see cref="Module.CaptureParameters"/>.
     /// </summary>
     /// <remarks>
     /// Dispose the snapshot to release the copies.

@@ -1,10 +1,10 @@
 namespace Axiom.NN;
 
 /// <summary>
-/// Layout policy for <see cref="Serialize.Save(Module, string)"/>: when the parameter and
+/// Layout policy for <see cref="Module.Save"/>: when the parameter and
 /// buffer blobs exceed <see cref="MaxShardSize"/>, they roll into numbered
-/// <c>{basename}-{NNNNN}-of-{MMMMM}.axm</c> shards named from the caller's path, with a
-/// sidecar index recording each tensor's shard, byte range and dtype.
+/// <c>{basename}-{NNNNN}-of-{MMMMM}.safetensors</c> shards named from the caller's path, with a
+/// sidecar index recording each tensor's shard.
 /// </summary>
 public sealed class SaveOptions
 {

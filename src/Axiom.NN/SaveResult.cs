@@ -4,13 +4,13 @@ using System.Diagnostics.CodeAnalysis;
 using Axiom.Memory;
 
 /// <summary>
-/// Outcome of <see cref="Serialize.Save(Module, string)"/>: <see cref="Path"/> is always the
-/// caller's input path — for a monolithic bundle the file it produced, for a sharded save a
-/// pointer to the <c>.axm.idx</c> sidecar sitting next to the numbered shard files.
+/// Outcome of <see cref="Module.Save"/>: <see cref="Path"/> is the file to load — for a
+/// monolithic bundle the caller's path, the file it produced; for a sharded save the
+/// <c>.safetensors.index.json</c> sidecar sitting next to the numbered shard files.
 /// </summary>
 public sealed record SaveResult
 {
-    /// <summary>The caller-supplied checkpoint path.</summary>
+    /// <summary>The checkpoint path to load: the single file, or the index of a sharded save.</summary>
     public required string Path { get; init; }
 
     /// <summary>

@@ -11,12 +11,11 @@ namespace Axiom.NN;
 /// <remarks>
 /// <para>
 /// Taking a snapshot costs one full copy of the model's memory, which is why
-/// it is a deliberate call (it is what training's best-model-state tracking
-/// pays once per improvement) rather than something done routinely.
+/// it is a deliberate call rather than something done routinely.
 /// </para>
 /// <para>
 /// A snapshot owns its tensors: dispose it to release them, or load it into a
-/// model and dispose it afterwards — <see cref="Module.LoadStateDict" />
+/// model and dispose it afterwards — <see cref="Module.RestoreState" />
 /// copies the bytes into the model's own storage, so a disposed snapshot
 /// leaves the loaded model fully intact.
 /// </para>

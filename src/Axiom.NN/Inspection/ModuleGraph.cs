@@ -335,8 +335,7 @@ public sealed class ModuleGraph
         if (!element.TryGetProperty(name, out var shapeElement))
             return null;
 
-        IReadOnlyList<long> shape = [.. shapeElement.EnumerateArray().Select(item => item.GetInt64())];
-        return shape;
+        return [.. shapeElement.EnumerateArray().Select(item => item.GetInt64())];
     }
 
     private static IReadOnlyList<string>? ReadSymbolicShape(JsonElement element, string name)
@@ -344,7 +343,6 @@ public sealed class ModuleGraph
         if (!element.TryGetProperty(name, out var shapeElement))
             return null;
 
-        IReadOnlyList<string> shape = [.. shapeElement.EnumerateArray().Select(item => item.GetString() ?? string.Empty)];
-        return shape;
+        return [.. shapeElement.EnumerateArray().Select(item => item.GetString() ?? string.Empty)];
     }
 }

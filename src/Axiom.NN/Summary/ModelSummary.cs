@@ -11,14 +11,13 @@ namespace Axiom.NN;
 /// <code>
 /// Console.WriteLine(module.Summary(exampleInput).Format());
 /// </code>
-/// Shapes use the same fixed spellings saved in weight metadata, including
-/// <c>?</c> for dynamic axes. A summary is diagnostic metadata and performs no
-/// model computation after the optional observed forward in
-/// <see cref="Module.Summary(System.Func{Module, Axiom.Core.Tensor},System.Int32,System.Nullable{TorchSharp.torch.ScalarType},System.String[])"/>.
+/// Shapes print as <c>[a, b]</c>, or <c>-</c> where none is known. A summary is
+/// diagnostic metadata and performs no model computation: shapes come from
+/// <see cref="Module.OutputShape"/> in <see cref="Module.Summary(Shape, string?)"/>.
 /// </remarks>
 public sealed class ModelSummary
 {
-    /// <summary>Root module name; empty for the root itself.</summary>
+    /// <summary>Root module name.</summary>
     public required string Name { get; init; }
 
     /// <summary>Modules and registered public leaves in depth-first order.</summary>
