@@ -24,8 +24,7 @@ namespace Axiom.NN
     /// <see cref="MaxLength"/>.
     /// </para>
     /// <para>
-    /// The encoding table is built once at construction and held as a buffer, so it follows the
-    /// module across <see cref="Module.To(Device)"/> and <see cref="Module.To(Dtype)"/> and is
+    /// The encoding table is built once at construction and held as a buffer, so it is
     /// covered by <see cref="Module.CaptureState"/> without ever being updated by an optimizer.
     /// Deriving it from constants rather than learning it is what makes the output a pure
     /// function of the input and state tree rather than of random draws made at build time.

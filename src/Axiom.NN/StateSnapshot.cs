@@ -3,7 +3,7 @@ using Axiom.Core;
 namespace Axiom.NN;
 
 /// <summary>
-/// An immutable deep copy of a <see cref="StateDict" />: same names, same
+/// An immutable deep copy of a module's state, made by <see cref="Module.CaptureState" />: same names, same
 /// shapes, same dtypes, same byte contents — but every tensor is owned by
 /// the snapshot alone, so later optimizer steps on the model mutate their
 /// own storage and leave these bytes untouched.
